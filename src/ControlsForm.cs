@@ -176,7 +176,12 @@ namespace KmohLauncher
                 a.BtnKey1 = KeyButton(list, a, 1, 166, row);
                 a.BtnKey2 = KeyButton(list, a, 2, 286, row);
                 if (a.DefPad != null)
+                {
                     a.CbPad = Theme.Combo(list, 406, row + 1, 175, PadNames);
+                    // A choice is kept at once, so the next redraw (a key box clicked, another
+                    // player chosen) shows it instead of the value loaded before.
+                    a.CbPad.SelectedIndexChanged += (s, e) => a.Pad = a.CbPad.SelectedIndex > 0 ? PadInputs[a.CbPad.SelectedIndex] : "";
+                }
                 else
                     list.Controls.Add(new Label { Text = "analog stick", ForeColor = Theme.Dim, Font = Theme.Small, Location = new Point(410, row + 6), AutoSize = true });
                 // 24 rows of 34 px need about 824 px, more than the 460 px panel, so the list
@@ -444,8 +449,8 @@ namespace KmohLauncher
 
         bool Save()
         {
-            // The lists are read back only here; until then a.Pad holds the loaded or default
-            // value. Index 0 ("(none)") becomes "", which writes no line.
+            // The lists are read back once more before writing. Index 0 ("(none)") becomes "",
+            // which writes no line.
             foreach (var a in actions)
                 if (a.CbPad != null)
                     a.Pad = a.CbPad.SelectedIndex > 0 ? PadInputs[a.CbPad.SelectedIndex] : "";

@@ -115,6 +115,7 @@ namespace KmohLauncher.Tests {
             Dictionary<string, string> ini = Ui.Ini();
             Assert.Equal(new[] { "3", "1", "3", "1", "krcf" },
                          new[] { "kmoh.window_size", "kmoh.fps60", "krcf.players", "krcf.fps_counter", "last_game" }.Select(k => ini[k]));
+            Assert.Contains("\"Player 4\"", File.ReadAllText(Ui.Path_("user", "users.json")));      // and the player names
             using (MainForm f = Ui.Start()) {
                 Assert.Equal(2, Ui.Get<ComboBox>(f, "cbPlayers").SelectedIndex);
                 Assert.True(Ui.Get<CheckBox>(f, "chkFpsCounter").Checked);
