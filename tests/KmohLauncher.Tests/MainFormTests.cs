@@ -87,18 +87,16 @@ namespace KmohLauncher.Tests {
             string empty = Ui.Path_("game", "empty");
             Directory.CreateDirectory(empty);
             using (MainForm f = Ui.Start()) {
-                TextBox txtGame = Ui.Get<TextBox>(f, "txtGame");
-                foreach (string dir in new[] { empty, fighters }) {
-                    txtGame.Text = dir;      // the dialog opens on the folder in the box
-                    Ui.OnDialog(d => Ui.Click(d, "OK"));
-                    Ui.Click(f, "Browse...");
-                }
+                Ui.PickFolder(fighters);
+                Ui.Click(f, "Browse...");
                 Assert.Equal("That folder is KAMEN RIDER Climax Fighters, not KAMEN RIDER memory of heroez.", Ui.Status(f));
                 Choose(f, 1);
-                txtGame.Text = empty;
-                Ui.OnDialog(d => Ui.Click(d, "OK"));
+                Ui.PickFolder(empty);
                 Ui.Click(f, "Browse...");
                 Assert.Equal("That folder has no eboot.bin.", Ui.Status(f));
+                Ui.PickFolder(fighters);
+                Ui.Click(f, "Browse...");
+                Assert.Equal("Game folder set.", Ui.Status(f));
             }
         }
 
@@ -113,8 +111,8 @@ namespace KmohLauncher.Tests {
                 f.Close();
             }
             Dictionary<string, string> ini = Ui.Ini();
-            Assert.Equal(new[] { "3", "1", "3", "1", "krcf" },
-                         new[] { "kmoh.window_size", "kmoh.fps60", "krcf.players", "krcf.fps_counter", "last_game" }.Select(k => ini[k]));
+            Assert.Equal(new[] { "3", "1", "3", "1", "krcf", "" },          // the default cache folder is kept as ""
+                         new[] { "kmoh.window_size", "kmoh.fps60", "krcf.players", "krcf.fps_counter", "last_game", "cache_dir" }.Select(k => ini[k]));
             Assert.Contains("\"Player 4\"", File.ReadAllText(Ui.Path_("user", "users.json")));      // and the player names
             using (MainForm f = Ui.Start()) {
                 Assert.Equal(2, Ui.Get<ComboBox>(f, "cbPlayers").SelectedIndex);

@@ -52,7 +52,16 @@ namespace KmohLauncher.Tests {
             return All(root).OfType<T>().First(c => c.Text == text);
         }
 
-        public static void Click(Control root, string text) { Find<Button>(root, text).PerformClick(); }
+        private static Exception dialogFailure;      // what failed in a dialog, thrown once the click that opened it returns
+
+        public static void Click(Control root, string text) { Press(Find<Button>(root, text)); }
+
+        public static void Press(Button button) {
+            button.PerformClick();
+            Exception e = dialogFailure;
+            dialogFailure = null;
+            if (e != null) throw e;
+        }
 
         public static string Status(MainForm f) { return Get<Label>(f, "lblStatus").Text; }
 
@@ -65,9 +74,27 @@ namespace KmohLauncher.Tests {
                 if (d == null) return;
                 t.Stop();
                 t.Dispose();
-                act(d);
+                // A failure closes the dialog, so the test goes on to report it instead of waiting.
+                try { act(d); } catch (Exception e) { dialogFailure = e; d.Close(); }
             };
             t.Start();
+        }
+
+        // Picks a folder in the folder dialog that opens next, as a user does: down its tree from the
+        // file system's root under My Computer, then OK.
+        public static void PickFolder(string dir) {
+            OnDialog(d => {
+                TreeView tree = All(d).OfType<TreeView>().First();
+                TreeNode node = tree.Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text == "My Computer");
+                node.Expand();
+                node = node.Nodes.Cast<TreeNode>().First(n => (string)n.GetType().GetProperty("RealPath").GetValue(n, null) == "/");
+                foreach (string part in dir.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)) {
+                    node.Expand();
+                    node = node.Nodes.Cast<TreeNode>().First(n => n.Text == part);
+                }
+                tree.SelectedNode = node;
+                Click(d, "OK");
+            });
         }
 
         public static Dictionary<string, string> Ini() {
