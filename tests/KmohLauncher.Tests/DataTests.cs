@@ -9,7 +9,7 @@ namespace KmohLauncher.Tests {
 
         [Fact]
         public void ShaderCache_BrowseChangesTheFolderAndClearDeletesThisGamesCacheAfterAsking() {
-            string oldCache = Ui.Path_("user", "cache"), newCache = Ui.Path_("user", "fast");
+            string oldCache = Ui.Path_("user", "cache"), newCache = Ui.Outside;
             Directory.CreateDirectory(Path.Combine(oldCache, "CUSA17374"));
             Directory.CreateDirectory(Path.Combine(newCache, "CUSA17374"));
             Directory.CreateDirectory(Path.Combine(newCache, "CUSA09534"));

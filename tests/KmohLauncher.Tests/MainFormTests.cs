@@ -83,8 +83,8 @@ namespace KmohLauncher.Tests {
 
         [Fact]
         public void Browse_RefusesAFolderWithoutEbootOrOfTheOtherGame() {
-            string fighters = Ui.Game("a", "TITLE_ID", "CUSA09534");
-            string empty = Ui.Path_("game", "empty");
+            string fighters = Ui.Game(Path.Combine(Ui.Outside, "a"), "TITLE_ID", "CUSA09534");
+            string empty = Path.Combine(Ui.Outside, "empty");
             Directory.CreateDirectory(empty);
             using (MainForm f = Ui.Start()) {
                 Ui.PickFolder(fighters);

@@ -18,10 +18,13 @@ namespace KmohLauncher.Tests {
 
         public static string Path_(params string[] parts) { return Path.Combine(new[] { Root }.Concat(parts).ToArray()); }
 
+        // Folders picked in a folder dialog: its tree shows no hidden folder, and the launcher's may be in one.
+        public static readonly string Outside = Path.Combine(Path.GetTempPath(), "kmoh-launcher-tests");
+
         // A launcher folder as on a first start: no user/ or game/ left from another test.
         public static void Clean() {
-            foreach (string d in new[] { "user", "game" })
-                if (Directory.Exists(Path_(d))) Directory.Delete(Path_(d), true);
+            foreach (string d in new[] { Path_("user"), Path_("game"), Outside })
+                if (Directory.Exists(d)) Directory.Delete(d, true);
         }
 
         public static MainForm Start() {
@@ -102,7 +105,7 @@ namespace KmohLauncher.Tests {
                        .ToDictionary(p => p[0], p => p[1]);
         }
 
-        // A game folder: eboot.bin and a sce_sys/param.sfo with the given text entries and one integer
+        // A game folder (below game/, or where a full path says): eboot.bin and a sce_sys/param.sfo with the given text entries and one integer
         // entry, laid out as MainForm.ReadSfo reads it.
         public static string Game(string dir, params string[] keyValues) {
             string full = Path_("game", dir);
