@@ -179,7 +179,8 @@ namespace KmohLauncher
                 {
                     a.CbPad = Theme.Combo(list, 406, row + 1, 175, PadNames);
                     // A choice is kept at once, so the next redraw (a key box clicked, another
-                    // player chosen) shows it instead of the value loaded before.
+                    // player chosen) shows it instead of the value loaded before. Index 0
+                    // ("(none)") becomes "", which writes no line.
                     a.CbPad.SelectedIndexChanged += (s, e) => a.Pad = a.CbPad.SelectedIndex > 0 ? PadInputs[a.CbPad.SelectedIndex] : "";
                 }
                 else
@@ -449,12 +450,6 @@ namespace KmohLauncher
 
         bool Save()
         {
-            // The lists are read back once more before writing. Index 0 ("(none)") becomes "",
-            // which writes no line.
-            foreach (var a in actions)
-                if (a.CbPad != null)
-                    a.Pad = a.CbPad.SelectedIndex > 0 ? PadInputs[a.CbPad.SelectedIndex] : "";
-
             var lines = new List<string>
             {
                 "# Written by the KAMEN RIDER PC launcher (Controls). Format: <PS4 button> = <key or controller input>",

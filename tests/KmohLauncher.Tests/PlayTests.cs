@@ -95,7 +95,9 @@ namespace KmohLauncher.Tests {
                 Assert.False(f.Visible);
             }
             Assert.Equal(60, Config("GPU")["vblank_frequency"]);
-            Assert.Contains("cross = kp2", File.ReadAllLines(Ui.Path_("user", "input_config", "CUSA09534.ini")));
+            string[] builtIn = File.ReadAllLines(Ui.Path_("user", "input_config", "CUSA09534.ini"));
+            Assert.Contains("cross = kp2", builtIn);
+            Assert.Contains("touchpad_center = back", builtIn);
             Assert.Equal("SHADPS4_PLAYERS=3", CoreRuns(3).Last());
         }
     }
