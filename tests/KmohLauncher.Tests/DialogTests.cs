@@ -92,7 +92,7 @@ namespace KmohLauncher.Tests {
             using (MainForm f = StartOn("kmoh")) {
                 Ui.OnDialog(d => Ui.Click(d, "Save"));
                 Ui.Click(f, "Controls...");
-                Ui.Call(Ui.Get<List<GameCard>>(f, "cards")[1], "OnClick", EventArgs.Empty);
+                Ui.Choose(f, 1);
                 Ui.OnDialog(d => {
                     Ui.Get<ComboBox>(d, "cbPlayer").SelectedIndex = 1;
                     Assert.Equal("A", KeyBox(d, "cross", 1).Text);

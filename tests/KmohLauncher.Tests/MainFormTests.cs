@@ -11,10 +11,6 @@ namespace KmohLauncher.Tests {
 
         public MainFormTests() { Ui.Clean(); }
 
-        private static void Choose(MainForm f, int game) {
-            Ui.Call(Ui.Get<List<GameCard>>(f, "cards")[game], "OnClick", EventArgs.Empty);
-        }
-
         [Fact]
         public void Start_OpensOnTheLastGameWithItsArt() {
             using (MainForm f = Ui.Start()) {
@@ -57,13 +53,13 @@ namespace KmohLauncher.Tests {
         public void ChooseGame_ShowsItsOptionsAndKeepsTheOthers() {
             using (MainForm f = Ui.Start()) {
                 Ui.Get<ComboBox>(f, "cbLang").SelectedIndex = 3;
-                Choose(f, 1);
+                Ui.Choose(f, 1);
                 Assert.Equal(Games[1].Title, Ui.Get<Label>(f, "lblTitle").Text);
                 Assert.Same(Games[1].WindowIcon, f.Icon);
                 Assert.True(Ui.Get<ComboBox>(f, "cbPlayers").Visible);
                 Assert.False(Ui.Get<ComboBox>(f, "cbFps").Enabled);
                 Assert.Equal(0, Ui.Get<ComboBox>(f, "cbLang").SelectedIndex);
-                Choose(f, 0);
+                Ui.Choose(f, 0);
                 Assert.Equal(3, Ui.Get<ComboBox>(f, "cbLang").SelectedIndex);
                 Assert.False(Ui.Get<ComboBox>(f, "cbPlayers").Visible);
                 Assert.Equal(2, Ui.Get<ComboBox>(f, "cbFps").Items.Count);
@@ -76,7 +72,7 @@ namespace KmohLauncher.Tests {
             string heroez = Ui.Game("b", "TITLE", "KAMEN RIDER memory of heroez");
             using (MainForm f = Ui.Start()) {
                 Assert.Equal(heroez, Ui.Get<TextBox>(f, "txtGame").Text);
-                Choose(f, 1);
+                Ui.Choose(f, 1);
                 Assert.Equal(fighters, Ui.Get<TextBox>(f, "txtGame").Text);
             }
         }
@@ -90,7 +86,7 @@ namespace KmohLauncher.Tests {
                 Ui.PickFolder(fighters);
                 Ui.Click(f, "Browse...");
                 Assert.Equal("That folder is KAMEN RIDER Climax Fighters, not KAMEN RIDER memory of heroez.", Ui.Status(f));
-                Choose(f, 1);
+                Ui.Choose(f, 1);
                 Ui.PickFolder(empty);
                 Ui.Click(f, "Browse...");
                 Assert.Equal("That folder has no eboot.bin.", Ui.Status(f));
@@ -105,7 +101,7 @@ namespace KmohLauncher.Tests {
             using (MainForm f = Ui.Start()) {
                 Ui.Get<ComboBox>(f, "cbWindow").SelectedIndex = 3;
                 Ui.Get<ComboBox>(f, "cbFps").SelectedIndex = 1;
-                Choose(f, 1);
+                Ui.Choose(f, 1);
                 Ui.Get<ComboBox>(f, "cbPlayers").SelectedIndex = 2;
                 Ui.Get<CheckBox>(f, "chkFpsCounter").Checked = true;
                 f.Close();
@@ -117,7 +113,7 @@ namespace KmohLauncher.Tests {
             using (MainForm f = Ui.Start()) {
                 Assert.Equal(2, Ui.Get<ComboBox>(f, "cbPlayers").SelectedIndex);
                 Assert.True(Ui.Get<CheckBox>(f, "chkFpsCounter").Checked);
-                Choose(f, 0);
+                Ui.Choose(f, 0);
                 Assert.Equal(3, Ui.Get<ComboBox>(f, "cbWindow").SelectedIndex);
             }
         }
@@ -143,7 +139,7 @@ namespace KmohLauncher.Tests {
             using (MainForm f = Ui.Start()) {
                 Assert.Equal(4, Ui.Get<ComboBox>(f, "cbWindow").SelectedIndex);
                 Assert.Equal(0, Ui.Get<ComboBox>(f, "cbLang").SelectedIndex);
-                Choose(f, 1);
+                Ui.Choose(f, 1);
                 Assert.Equal(3, Ui.Get<ComboBox>(f, "cbPlayers").SelectedIndex);
             }
         }

@@ -88,7 +88,7 @@ namespace KmohLauncher.Tests {
                 File.Delete(Ui.Path_("user", "input_config", "default.ini"));
                 Ui.Click(f, "PLAY");
                 Assert.Equal("cross = y\n", File.ReadAllText(heroezControls));
-                Ui.Call(Ui.Get<List<GameCard>>(f, "cards")[1], "OnClick", EventArgs.Empty);
+                Ui.Choose(f, 1);
                 Ui.Get<ComboBox>(f, "cbPlayers").SelectedIndex = 2;
                 Ui.Get<CheckBox>(f, "chkClose").Checked = true;
                 Ui.Click(f, "PLAY");

@@ -44,6 +44,11 @@ namespace KmohLauncher.Tests {
             catch (TargetInvocationException e) { throw e.InnerException; }
         }
 
+        // Clicks the card of Games[game].
+        public static void Choose(MainForm f, int game) {
+            Call(Get<List<GameCard>>(f, "cards")[game], "OnClick", EventArgs.Empty);
+        }
+
         public static IEnumerable<Control> All(Control root) {
             foreach (Control c in root.Controls) {
                 yield return c;
