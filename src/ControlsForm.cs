@@ -180,8 +180,9 @@ namespace KmohLauncher
                     a.CbPad = Theme.Combo(list, 406, row + 1, 175, PadNames);
                     // A choice is kept at once, so the next redraw (a key box clicked, another
                     // player chosen) shows it instead of the value loaded before. Index 0
-                    // ("(none)") becomes "", which writes no line.
-                    a.CbPad.SelectedIndexChanged += (s, e) => a.Pad = a.CbPad.SelectedIndex > 0 ? PadInputs[a.CbPad.SelectedIndex] : "";
+                    // ("(none)") becomes "", which writes no line, unless the file's input is one the
+                    // list lacks (share, a paddle): that one is kept until another is chosen.
+                    a.CbPad.SelectedIndexChanged += (s, e) => { if (a.CbPad.SelectedIndex > 0 || Array.IndexOf(PadInputs, a.Pad) > 0) a.Pad = a.CbPad.SelectedIndex > 0 ? PadInputs[a.CbPad.SelectedIndex] : ""; };
                 }
                 else
                     list.Controls.Add(new Label { Text = "analog stick", ForeColor = Theme.Dim, Font = Theme.Small, Location = new Point(410, row + 6), AutoSize = true });
@@ -362,7 +363,7 @@ namespace KmohLauncher
                 if (a.BtnKey2 != capturing) a.BtnKey2.Text = Pretty(a.Key2[player]);
                 if (a.CbPad != null)
                 {
-                    // A controller input that is not in PadInputs is shown as "(none)".
+                    // A controller input that is not in PadInputs is shown as "(none)" and still saved.
                     int i = Array.IndexOf(PadInputs, string.IsNullOrEmpty(a.Pad) ? "(none)" : a.Pad);
                     a.CbPad.SelectedIndex = i >= 0 ? i : 0;
                 }

@@ -239,8 +239,9 @@ namespace KmohLauncher {
         /// </summary>
         private static Image LoadImage(string name) {
             try {
-                using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
-                    return s == null ? null : Image.FromStream(s);
+                // Not disposed: the image reads from its stream for as long as it lives.
+                Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
+                return s == null ? null : Image.FromStream(s);
             } catch { return null; }
         }
 

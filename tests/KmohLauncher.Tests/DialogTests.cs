@@ -85,7 +85,7 @@ namespace KmohLauncher.Tests {
 
         [Fact]
         public void Controls_FileLinesReplaceDefaultsAndUnmodelledOnesAreKept() {
-            File.WriteAllLines(Heroez, new[] { "# mine", "cross = kp5", "cross = kp0", "cross = kp9", "square = cross", "circle:2 = b",
+            File.WriteAllLines(Heroez, new[] { "# mine", "cross = kp5", "cross = kp0", "cross = kp9", "square = cross", "triangle = share", "circle:2 = b",
                 "cross:9 = n", "mouse_to_joystick = right", "axis_left_x = axis_left_x", "axis_right_x = k",
                 "axis_left_y_minus = axis_left_y", "analog_deadzone = leftjoystick, 2, 127" });
             File.WriteAllLines(Fighters, new[] { "cross:2 = a", "cross:3 = square" });
@@ -106,8 +106,8 @@ namespace KmohLauncher.Tests {
             string[] keyboard = lines.TakeWhile(l => l != "# Controller").ToArray(), pad = lines.Skip(keyboard.Length + 1).ToArray();
             Assert.Equal(new[] { "cross = kp5", "cross = kp0" }, keyboard.Where(l => l.StartsWith("cross")));
             Assert.DoesNotContain(keyboard, l => l.StartsWith("square") || l == "axis_right_x = k");
-            // An action named only with keys loses its controller default.
-            Assert.Equal(new[] { "circle = circle", "square = cross" }, pad.Take(2));
+            // An action named only with keys loses its controller default; an input the list lacks stays.
+            Assert.Equal(new[] { "circle = circle", "square = cross", "triangle = share" }, pad.Take(3));
             Assert.Equal(new[] { "", "circle:2 = b", "cross:9 = n", "mouse_to_joystick = right", "axis_left_x = axis_left_x",
                                  "axis_left_y_minus = axis_left_y", "analog_deadzone = leftjoystick, 2, 127" }, lines.Skip(lines.Length - 7));
             Assert.Single(lines, "axis_left_x = axis_left_x");
