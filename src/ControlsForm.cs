@@ -203,7 +203,7 @@ namespace KmohLauncher
             save.Click += (s, e) => { if (Save()) { DialogResult = DialogResult.OK; Close(); } };
 
             // Load before the first redraw, which reads the loaded arrays.
-            Load_();
+            LoadBindings();
             ShowValues();
         }
 
@@ -372,15 +372,15 @@ namespace KmohLauncher
 
         // --- Load / save ---
 
-        void Load_()
+        void LoadBindings()
         {
             // Defaults come first, so a missing file, or an action the file never names, keeps its
             // defaults.
             SetDefaults();
-            if (!System.IO.File.Exists(path)) return;
+            if (!File.Exists(path)) return;
 
             var filled = new HashSet<string>();
-            foreach (var raw in System.IO.File.ReadAllLines(path))
+            foreach (var raw in File.ReadAllLines(path))
             {
                 var line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
@@ -494,8 +494,8 @@ namespace KmohLauncher
             try
             {
                 // Creates the folder if needed before writing.
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
-                System.IO.File.WriteAllLines(path, lines.ToArray());
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllLines(path, lines.ToArray());
                 return true;
             }
             catch (Exception e)
