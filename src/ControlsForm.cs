@@ -318,9 +318,9 @@ namespace KmohLauncher
                 case Keys.Right:     return "right";
                 // ShiftKey, ControlKey and Menu do not say which side was pressed. If the
                 // right-hand key is held the right name is used, otherwise the left one.
-                case Keys.ShiftKey:  return Down(0xA1) ? "rshift" : "lshift";
-                case Keys.ControlKey:return Down(0xA3) ? "rctrl" : "lctrl";
-                case Keys.Menu:      return Down(0xA5) ? "ralt" : "lalt";
+                case Keys.ShiftKey:  return Down((int)Keys.RShiftKey) ? "rshift" : "lshift";
+                case Keys.ControlKey:return Down((int)Keys.RControlKey) ? "rctrl" : "lctrl";
+                case Keys.Menu:      return Down((int)Keys.RMenu) ? "ralt" : "lalt";
                 case Keys.CapsLock:  return "capslock";
                 case Keys.Decimal:   return "kpperiod";
                 case Keys.Divide:    return "kpslash";
