@@ -410,10 +410,10 @@ namespace KmohLauncher
                 if (action == null)
                 {
                     // Keep sensitivity tweaks and anything else we do not surface here.
-                    bool dz = output.StartsWith("axis_left_") || output.StartsWith("axis_right_");
+                    bool stickOutput = output.StartsWith("axis_left_") || output.StartsWith("axis_right_");
                     // Stick outputs with controller inputs, such as "axis_left_x = axis_left_x",
                     // are kept. Deadzone lines and every other unknown output are kept too.
-                    if (!dz || output.Contains("deadzone")) keepLines.Add(line);
+                    if (!stickOutput || output.Contains("deadzone")) keepLines.Add(line);
                     else if (isPad) keepLines.Add(line);   // drop legacy keyboard stick bindings
                     continue;
                 }
