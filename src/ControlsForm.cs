@@ -182,7 +182,11 @@ namespace KmohLauncher
                     // player chosen) shows it instead of the value loaded before. Index 0
                     // ("(none)") becomes "", which writes no line, unless the file's input is one the
                     // list lacks (share, a paddle): that one is kept until another is chosen.
-                    a.CbPad.SelectedIndexChanged += (s, e) => { if (a.CbPad.SelectedIndex > 0 || Array.IndexOf(PadInputs, a.Pad) > 0) a.Pad = a.CbPad.SelectedIndex > 0 ? PadInputs[a.CbPad.SelectedIndex] : ""; };
+                    a.CbPad.SelectedIndexChanged += (s, e) =>
+                    {
+                        if (a.CbPad.SelectedIndex > 0) a.Pad = PadInputs[a.CbPad.SelectedIndex];
+                        else if (Array.IndexOf(PadInputs, a.Pad) > 0) a.Pad = "";
+                    };
                 }
                 else
                     list.Controls.Add(new Label { Text = "analog stick", ForeColor = Theme.Dim, Font = Theme.Small, Location = new Point(410, row + 6), AutoSize = true });
